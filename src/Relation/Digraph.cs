@@ -1,4 +1,3 @@
-using Kingdee.BOS.App.ClearAndInitDataPlugIn.InitSolution;
 using Kingdee.BOS.App.ClearAndInitDataPlugIn.Rule;
 using Kingdee.BOS.App.ClearAndInitDataPlugIn.Solution;
 using Kingdee.BOS.App.Core.OperationFlow.BusinessOpSrv;
@@ -48,7 +47,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
         {
             _ctx = ctx;
             _solution = solution;
-            foreach (var item in solution.Rules)
+            foreach (ClearRule item in solution.Rules)
             {
                 DigraphNode digraphRoot = new DigraphNode(item);
                 // Dictionary.Add throws on a repeated key, so two rules with the same Id, or two

@@ -12,7 +12,6 @@ using Kingdee.BOS.ClearAndInitData.Plugin;
 using Kingdee.BOS.ClearAndInitData.Plugin.Args;
 using Kingdee.BOS.App.ClearAndInitDataPlugIn.Filter;
 using Kingdee.BOS.App.ClearAndInitDataPlugIn.Plugin;
-using Kingdee.BOS.App.ClearAndInitDataPlugIn.Query;
 using Kingdee.BOS.App.ClearAndInitDataPlugIn.Solution;
 using Kingdee.BOS.BusinessEntity.ClearAndInitData;
 using Kingdee.BOS.Contracts;

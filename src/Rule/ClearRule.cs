@@ -160,7 +160,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Rule
         public void Filt(DateTime time, List<int> filtOrgs)
         {
             //获取单据内主表Id
-            SqlObject sql = this._filter.Filt(_solution.DeadLine, ((_solution as ClearSolution).FiltOrgs) as IEnumerable<int>, ((_solution as ClearSolution).FiltAccounts) as IEnumerable<int>);
+            SqlObject sql = this._filter.Filt(_solution.DeadLine, ((_solution as ClearSolution).FiltOrgs), ((_solution as ClearSolution).FiltAccounts));
             //查询符合过滤条件的记录Id，并存入临时存储表当中,登记主单、子单所要用到的数据表
             RegisterFiltData(sql);
 

@@ -175,7 +175,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Solution
 
         private void Filt()
         {
-            foreach (var rule in _rules)
+            foreach (Rule.ClearRule rule in _rules)
             {
                 rule.Filt(_deadLine, _filtOrgs);
             }
@@ -203,7 +203,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Solution
 
         private void RegisterClearContent()
         {
-            foreach (var rule in _rules)
+            foreach (Rule.ClearRule rule in _rules)
             {
                 rule.RegisterClearContent();
             }
