@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -7,6 +8,7 @@ using Kingdee.BOS;
 using Kingdee.BOS.App;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.BusinessEntity.ClearAndInitData;
+using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
@@ -132,9 +134,35 @@ namespace ClearAndInitDataExample
         }
 
         /// <summary>
+        /// 检查方案100：方案报告1000，规则101、102的报告1001、1002
+        /// </summary>
+        public static CheckResult RunCheck(IClearAndInitData service, Context ctx)
+        {
+            CheckArgs args = new CheckArgs { CheckSolutionID = CheckPlanId, CheckReportInfos = ReportInfos(1000, 101, 102), Deadline = Deadline };
+            return WaitEnded(reStart =>
+            {
+                args.ReStart = reStart;
+                return service.Check(args, ctx);
+            }, r => r.ProcessInfo, r => r.HasFatalError);
+        }
+
+        /// <summary>
+        /// 清理方案200的给定规则（报告2000起），只清理给定组织
+        /// </summary>
+        public static ExcuteResult RunClear(IClearAndInitData service, Context ctx, List<int> filtOrgs, params long[] ruleIds)
+        {
+            ExcuteArgs args = new ExcuteArgs { ClearSolutionID = ClearPlanId, ExcuteReportInfos = ReportInfos(2000, ruleIds), Deadline = Deadline, FiltOrgs = filtOrgs };
+            return WaitEnded(reStart =>
+            {
+                args.ReStart = reStart;
+                return service.Excute(args, ctx);
+            }, r => r.ProcessInfo, r => r.HasFatalError);
+        }
+
+        /// <summary>
         /// 首次调用排队执行，之后以ReStart=false读取进度，直到出现严重错误或每项进度都到100
         /// </summary>
-        public static T WaitEnded<T>(Func<bool, T> call, Func<T, List<ProcessInfo>> processInfos, Func<T, bool> hasFatalError)
+        private static T WaitEnded<T>(Func<bool, T> call, Func<T, List<ProcessInfo>> processInfos, Func<T, bool> hasFatalError)
         {
             T result = call(true);
             DateTime timeout = DateTime.Now.AddMinutes(2);
@@ -148,6 +176,31 @@ namespace ClearAndInitDataExample
                 result = call(false);
             }
             return result;
+        }
+
+        /// <summary>
+        /// 查询结果的第一列，转为文本
+        /// </summary>
+        public static List<string> Column(Context ctx, string sql, params SqlParam[] paramList)
+        {
+            List<string> values = new List<string>();
+            using (IDataReader reader = DBUtils.ExecuteReader(ctx, sql, paramList))
+            {
+                while (reader.Read())
+                {
+                    values.Add(Convert.ToString(reader[0]));
+                }
+            }
+            return values;
+        }
+
+        /// <summary>
+        /// 一个报告的明细行：单据编号、状态、说明
+        /// </summary>
+        public static List<string> ReportRows(Context ctx, long reportId)
+        {
+            string sql = "select coalesce(FBILLNUMBER, '') || ' ' || FENTITYSTATUS || ' ' || FENTITYINFO from T_BAS_DETAILENTITY where FReportId = @FReportId order by FSEQ";
+            return Column(ctx, sql, new SqlParam("@FReportId", KDDbType.Int64, reportId));
         }
     }
 }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using Kingdee.BOS;
 using Kingdee.BOS.App.ClearAndInitDataPlugIn;
-using Kingdee.BOS.App.Data;
 using Kingdee.BOS.BusinessEntity.ClearAndInitData;
 using Kingdee.BOS.Contracts;
 
@@ -23,29 +21,19 @@ namespace ClearAndInitDataExample
             IClearAndInitData service = new ClearAndInitDataService();
 
             Console.WriteLine("== 检查 (截止日期 2025-12-31) ==");
-            CheckArgs checkArgs = new CheckArgs { CheckSolutionID = ExampleHost.CheckPlanId, CheckReportInfos = ExampleHost.ReportInfos(1000, 101, 102), Deadline = ExampleHost.Deadline };
-            CheckResult check = ExampleHost.WaitEnded(reStart =>
-            {
-                checkArgs.ReStart = reStart;
-                return service.Check(checkArgs, ctx);
-            }, r => r.ProcessInfo, r => r.HasFatalError);
+            CheckResult check = ExampleHost.RunCheck(service, ctx);
             PrintResult(ctx, check.ProcessInfo, check.HasFatalError, check.ResultMessage, false);
 
             Console.WriteLine("== 清理 (截止日期 2025-12-31, 组织 1) ==");
-            ExcuteArgs excuteArgs = new ExcuteArgs { ClearSolutionID = ExampleHost.ClearPlanId, ExcuteReportInfos = ExampleHost.ReportInfos(2000, 201, 202), Deadline = ExampleHost.Deadline, FiltOrgs = new List<int> { 1 } };
-            ExcuteResult clear = ExampleHost.WaitEnded(reStart =>
-            {
-                excuteArgs.ReStart = reStart;
-                return service.Excute(excuteArgs, ctx);
-            }, r => r.ProcessInfo, r => r.HasFatalError);
+            ExcuteResult clear = ExampleHost.RunClear(service, ctx, new List<int> { 1 }, 201, 202);
             PrintResult(ctx, clear.ProcessInfo, clear.HasFatalError, clear.ResultMessage, true);
             foreach (string table in new[] { "T_SAL_ORDER", "T_SAL_OUTSTOCK" })
             {
-                Console.WriteLine(table + " 剩余单据: " + string.Join(", ", Column(ctx, "select FBILLNO from " + table + " order by FBILLNO")));
+                Console.WriteLine(table + " 剩余单据: " + string.Join(", ", ExampleHost.Column(ctx, "select FBILLNO from " + table + " order by FBILLNO")));
             }
             foreach (string table in new[] { "T_SAL_ORDERENTRY", "T_SAL_OUTSTOCKENTRY", "T_SAL_OUTSTOCKENTRY_LK" })
             {
-                Console.WriteLine(table + " 剩余行数: " + Column(ctx, "select count(*) from " + table)[0]);
+                Console.WriteLine(table + " 剩余行数: " + ExampleHost.Column(ctx, "select count(*) from " + table)[0]);
             }
 
             Console.WriteLine("== 授权码校验 ==");
@@ -62,25 +50,11 @@ namespace ClearAndInitDataExample
             foreach (ProcessInfo info in infos)
             {
                 Console.WriteLine($"报告 {info.ResultID}: 进度 {info.Process}, 结果 {info.ResultType}, {info.Message}" + (printRows ? $", 需清理 {info.TotalRows}, 成功 {info.DeletedRows}" : ""));
-                string sql = "select FSEQ || ' ' || coalesce(FBILLNUMBER, '') || ' ' || FENTITYSTATUS || ' ' || FENTITYINFO from T_BAS_DETAILENTITY where FReportId = @FReportId order by FSEQ";
-                foreach (string row in Column(ctx, sql, new SqlParam("@FReportId", KDDbType.Int64, info.ResultID)))
+                foreach (string row in ExampleHost.ReportRows(ctx, info.ResultID))
                 {
                     Console.WriteLine("    " + row);
                 }
             }
-        }
-
-        private static List<string> Column(Context ctx, string sql, params SqlParam[] paramList)
-        {
-            List<string> values = new List<string>();
-            using (IDataReader reader = DBUtils.ExecuteReader(ctx, sql, paramList))
-            {
-                while (reader.Read())
-                {
-                    values.Add(Convert.ToString(reader[0]));
-                }
-            }
-            return values;
         }
     }
 }
