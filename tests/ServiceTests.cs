@@ -1,12 +1,8 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
 using ClearAndInitDataExample;
 using Kingdee.BOS;
 using Kingdee.BOS.App;
-using Kingdee.BOS.App.ClearAndInitDataPlugIn;
 using Kingdee.BOS.BusinessEntity.ClearAndInitData;
-using Kingdee.BOS.Contracts;
 using Xunit;
 
 namespace ClearAndInitDataPlugIn.Tests
