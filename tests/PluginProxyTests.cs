@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using ClearAndInitDataExample;
 using Kingdee.BOS;
-using Kingdee.BOS.App;
 using Kingdee.BOS.BusinessEntity.ClearAndInitData;
-using Kingdee.BOS.Orm.DataEntity;
 using Xunit;
 
 namespace ClearAndInitDataPlugIn.Tests
