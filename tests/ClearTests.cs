@@ -1,9 +1,13 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using ClearAndInitDataExample;
 using Kingdee.BOS;
 using Kingdee.BOS.App;
+using Kingdee.BOS.App.ClearAndInitDataPlugIn.Solution;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.BusinessEntity.ClearAndInitData;
+using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
 using Xunit;
@@ -34,6 +38,53 @@ namespace ClearAndInitDataPlugIn.Tests
             Assert.Equal(new[] { "SO001 0 上下游关联数据不可清理", "SO002 0 上下游关联数据不可清理" }, ExampleHost.ReportRows(ctx, 2001));
             // OS001 stays with its order.
             Assert.Equal(new[] { "OS001", "OS002" }, TestHost.Column(ctx, "select FBILLNO from T_SAL_OUTSTOCK order by FBILLNO"));
+        }
+
+        [Fact]
+        public void BillReferredToByOutsideBillWhoseSourceTypeNamesItsForm_IsKept()
+        {
+            Context ctx = TestHost.ExampleDatabase();
+            DBUtils.Execute(ctx, "create table T_SAL_MEMO (FID int, FBILLNO varchar(30), FSRCTYPE varchar(100), FSRCID int); insert into T_SAL_MEMO values (7, 'MO007', 'SAL_SaleOrder', 1)");
+            FormMetadata memo = ExampleHost.BillForm("SAL_Memo", "备忘单", "T_SAL_MEMO", "T_SAL_MEMOENTRY");
+            memo.BusinessInfo.RootTable.Entity.Fields.Add(new Field { Key = "FSrcId", FieldName = "FSRCID", TableName = "T_SAL_MEMO" });
+            MetaDataService.Register(memo);
+            DynamicObject order = new ViewService().LoadFromCache(ctx, new object[] { 201L }, new DynamicObjectType("BAS_CLEARRULE"))[0];
+            ((DynamicObjectCollection)order["ClearRuleEntityDown"]).Add(ExampleHost.Entry("FEntityDown", ("FTypeDown", 1), ("DealDown", 0),
+                ("ObjectDown_Id", "SAL_Memo"), ("FSourceTypeDown", "FSRCTYPE"), ("FieldDown", "FSrcId"), ("FIDTYPEDOWN", 0)));
+
+            ExcuteResult result = ExampleHost.RunClear(TestHost.Service, ctx, new List<int> { 1 }, 201, 202);
+
+            Assert.False(result.HasFatalError, result.ResultMessage);
+            Assert.Equal(new[] { "SO001", "SO002", "SO003", "SO004", "SO005" }, TestHost.Column(ctx, "select FBILLNO from T_SAL_ORDER order by FBILLNO"));
+        }
+
+        [Fact]
+        public void ConcurrentRestarts_ShareOneNewInstance()
+        {
+            Context ctx = TestHost.ExampleDatabase();
+            // Each round is a new context, so its restarts race to create the first instance.
+            for (int round = 0; round < 20; round++)
+            {
+                Context roundCtx = new Context { ConnectionString = ctx.ConnectionString };
+                AbstractSolution[] instances = new AbstractSolution[8];
+                using (Barrier barrier = new Barrier(instances.Length))
+                {
+                    Thread[] threads = Enumerable.Range(0, instances.Length).Select(i => new Thread(() =>
+                    {
+                        barrier.SignalAndWait();
+                        instances[i] = AbstractSolution.GetInstance<ClearSolution>(roundCtx, ExampleHost.ClearPlanId, ExampleHost.ReportInfos(2000, 201, 202), ExampleHost.Deadline, true);
+                    })).ToArray();
+                    foreach (Thread thread in threads)
+                    {
+                        thread.Start();
+                    }
+                    foreach (Thread thread in threads)
+                    {
+                        thread.Join();
+                    }
+                }
+                Assert.Single(instances.Distinct());
+            }
         }
 
         [Fact]

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Kingdee.BOS;
 using Kingdee.BOS.App.ClearAndInitDataPlugIn.Report;
 using Xunit;
@@ -21,6 +24,24 @@ namespace ClearAndInitDataPlugIn.Tests
 
             Assert.Equal(new[] { "A 1 1 7", "B 2 2 7", "C 3 1 8", "D 4 3 7" },
                 TestHost.Column(ctx, "select FBILLNUMBER || ' ' || FEntryID || ' ' || FSEQ || ' ' || FReportId from T_BAS_DETAILENTITY order by FEntryID"));
+        }
+
+        [Fact]
+        public void Report_BatchOfSelectsAndReportsFromTwoThreads_NeverRepeatEntryIdOrSeq()
+        {
+            Context ctx = TestHost.NewDatabase();
+            const string row = "select 1 as FENTITYORG, 'A' as FBILLNUMBER, '0' as FENTITYSTATUS, '' as FENTITYINFO, 1 as FBillID";
+            new Reporter(ctx, 7, DateTime.Now).Report(new List<SqlObject> { new SqlObject(row, new List<SqlParam>()), new SqlObject(row, new List<SqlParam>()) }, true);
+            Parallel.For(8, 10, reportId =>
+            {
+                Reporter reporter = new Reporter(ctx, reportId, DateTime.Now);
+                for (int i = 0; i < 20; i++)
+                {
+                    reporter.Report(row);
+                }
+            });
+
+            Assert.Equal(new[] { "42 42" }, TestHost.Column(ctx, "select count(distinct FEntryID) || ' ' || count(distinct FReportId * 100 + FSEQ) from T_BAS_DETAILENTITY"));
         }
     }
 }

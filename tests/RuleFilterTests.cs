@@ -25,13 +25,12 @@ namespace ClearAndInitDataPlugIn.Tests
             ExampleHost.RegisterCheckPlan();
         }
 
-        private SqlObject Filt(FormMetadata metadata, List<int> orgs = null, List<int> accounts = null)
+        private SqlObject Filt(FormMetadata metadata, List<int> orgs = null, List<int> accounts = null, string deadLineField = "T_SAL_ORDER.FDATE", DateTime? deadline = null)
         {
             BillCheckPluginProxy proxy = new BillCheckPluginProxy();
             proxy.InitPluginProxy(_ctx, new List<string>(), new Dictionary<string, string>(), new ProcessInfo(), metadata, ExampleHost.Deadline);
-            string headTable = metadata.BusinessInfo.RootTable.Entity.TableName;
-            RuleFilter filter = new RuleFilter(_ctx, metadata, "", headTable + ".FDATE", proxy, "101", "BAS_CHECKRULE", "T_BAS_CHECKRULE");
-            return filter.Filt(ExampleHost.Deadline, orgs, accounts);
+            RuleFilter filter = new RuleFilter(_ctx, metadata, "", deadLineField, proxy, "101", "BAS_CHECKRULE", "T_BAS_CHECKRULE");
+            return filter.Filt(deadline ?? ExampleHost.Deadline, orgs, accounts);
         }
 
         private static FormMetadata Order(string subSystemId = null)
@@ -53,6 +52,17 @@ namespace ClearAndInitDataPlugIn.Tests
             Assert.DoesNotContain(withoutOrgs.Param, p => p.Name == "@IDS");
             Assert.Contains("t0.FDATE < @deadLineField", withoutOrgs.Sql);
             Assert.Equal(new DateTime(2026, 1, 1), withoutOrgs.Param.Single(p => p.Name == "@deadLineField").Value);
+        }
+
+        [Fact]
+        public void Filt_DeadlineWithTimeEndsAtNextMidnight_AndNoDeadlineFieldMeansNoDateCondition()
+        {
+            SqlObject withTime = Filt(Order(), deadline: new DateTime(2025, 12, 31, 15, 30, 0));
+            SqlObject withoutField = Filt(Order(), deadLineField: null);
+
+            Assert.Equal(new DateTime(2026, 1, 1), withTime.Param.Single(p => p.Name == "@deadLineField").Value);
+            Assert.DoesNotContain("@deadLineField", withoutField.Sql);
+            Assert.DoesNotContain(withoutField.Param, p => p.Name == "@deadLineField");
         }
 
         [Fact]

@@ -94,7 +94,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Filter
             string intepriterFilterString = _conditionIntepriter.GetFilterCondition();
             // Deadline field names are written with the table name and must be rewritten to the
             // query alias before use.
-            _deadLineField = _deadLineField.Replace(_conditionIntepriter.RootTable, _conditionIntepriter.RootAlias);
+            _deadLineField = _deadLineField?.Replace(_conditionIntepriter.RootTable, _conditionIntepriter.RootAlias);
             // Strict "<" against deadline + 1 day keeps the whole deadline day whatever its time
             // part; a 2020-03-31 deadline becomes < 2020-04-01.
             string filtHeadStr = _deadLineField + " < @deadLineField ";
@@ -164,7 +164,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Filter
             if (!eventArgs.FiltTimeByPlugin && ! string.IsNullOrWhiteSpace(_deadLineField))
             {
                 filterNeedConditions.Add(filtHeadStr);
-                sqlParams.Add(new SqlParam("@deadLineField", KDDbType.DateTime, deadLine.AddDays(1)));
+                sqlParams.Add(new SqlParam("@deadLineField", KDDbType.DateTime, deadLine.Date.AddDays(1)));
             }
             if (!string.IsNullOrWhiteSpace(intepriterFilterString))
             {

@@ -127,7 +127,8 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
             // Collects every node reached from the first head nodes, so the second pass covers
             // only the parts of the graph with no plain head, such as a pure cycle.
             HashSet<DigraphNode> firNode = new HashSet<DigraphNode>();
-            foreach (DigraphNode node in headNodes)
+            // A copy is walked, since GetLoopHead adds the roots of loops to headNodes.
+            foreach (DigraphNode node in headNodes.ToList())
             {
                 HashSet<DigraphNode> curPath = new HashSet<DigraphNode>();
                 // Each walk gets a fresh visited set, so a node shared by two heads is walked once
@@ -166,7 +167,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
             }
 
             HashSet<DigraphNode> firNode = new HashSet<DigraphNode>();
-            foreach (DigraphNode node in tailNodes)
+            foreach (DigraphNode node in tailNodes.ToList())
             {
                 HashSet<DigraphNode> curPath = new HashSet<DigraphNode>();
                 GetLoopTail(ref tailNodes, ref curPath, node);
@@ -228,11 +229,10 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
                 return;
             }
 
-            // The check below does not depend on item, so the node is added at most once per call
-            // however many times this loop runs.
+            // A child already walked can close a loop; this node is then taken as one of its roots.
             foreach (DigraphNode item in eldNode)
             {
-                if (curNode.ChildNodes.Contains(curNode))
+                if (curNode.ChildNodes.Contains(item))
                 {
                     loopNode.Add(curNode);
                 }
@@ -264,7 +264,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
 
             foreach (DigraphNode item in eldNode)
             {
-                if (curNode.ParentNodes.Contains(curNode))
+                if (curNode.ParentNodes.Contains(item))
                 {
                     loopNode.Add(curNode);
                 }

@@ -114,39 +114,40 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
         }
 
         /// <summary>
-        /// Returns all ancestors, excluding this node unless it is its own ancestor. There is no
-        /// visited set, so a cycle among parents recurses until the stack overflows.
+        /// Returns all ancestors, excluding this node unless it is its own ancestor. Nodes already
+        /// walked are passed down in visited and walked once, so a cycle among parents ends.
         /// </summary>
-        public HashSet<DigraphNode> GetElderNodes()
+        public HashSet<DigraphNode> GetElderNodes(HashSet<DigraphNode> visited = null)
         {
             HashSet<DigraphNode> elderHashSet = new HashSet<DigraphNode>();
             HashSet<DigraphNode> curNodes = ParentNodes;
-            if (curNodes == null) {
+            visited = visited ?? new HashSet<DigraphNode>();
+            if (curNodes == null || !visited.Add(this)) {
                 return elderHashSet;
             }
             AddAll(curNodes, ref elderHashSet);
             foreach (var per in curNodes)
             {
-               AddAll(per.GetElderNodes(), ref elderHashSet);
+               AddAll(per.GetElderNodes(visited), ref elderHashSet);
             }
             return elderHashSet;
         }
 
         /// <summary>
-        /// Returns all descendants; as with GetElderNodes, a cycle among children recurses without
-        /// end.
+        /// Returns all descendants; as with GetElderNodes, each node is walked once.
         /// </summary>
-        public HashSet<DigraphNode> GetJuniorNodes()
+        public HashSet<DigraphNode> GetJuniorNodes(HashSet<DigraphNode> visited = null)
         {
             HashSet<DigraphNode> juniorHashSet = new HashSet<DigraphNode>();
             HashSet<DigraphNode> curNodes = ChildNodes;
-            if (curNodes == null) {
+            visited = visited ?? new HashSet<DigraphNode>();
+            if (curNodes == null || !visited.Add(this)) {
                 return juniorHashSet;
             }
             AddAll(curNodes, ref juniorHashSet);
             foreach (var sucs in curNodes)
             {
-                AddAll(sucs.GetJuniorNodes(), ref juniorHashSet);
+                AddAll(sucs.GetJuniorNodes(visited), ref juniorHashSet);
             }
             return juniorHashSet;
         }

@@ -337,7 +337,10 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
                     }
                     //更新对应临时表的数据
                     string SQL = string.Format(" update {0} set FDOWNWARD=0 where {1} ", tempTable, GetConSQL(fieldNameAndSourceType_down[targetFormId], targetFormId, tempTable, sql, targetdicSourceFormIdField.TableName, clearTableRelation, digraphNode.Rule.BillMetaData.BusinessInfo.GetForm().Name));
-                    listSQL.Add(SQL);
+                    if (!string.IsNullOrWhiteSpace(tempTable))
+                    {
+                        listSQL.Add(SQL);
+                    }
                 }
             }
 
@@ -633,8 +636,13 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
             _executedRules.Add(digraphNode.Rule.RuleDobj["FObjectTypeId_Id"] as string);
 
             ClearRule rule = digraphNode.Rule; //解析的清理规则
-            string formId = rule.RuleDobj["FObjectTypeId_Id"] as string;//清理规则的单据标识.一定存在临时表
+            string formId = rule.RuleDobj["FObjectTypeId_Id"] as string;//清理规则的单据标识
             string tempTable = GetClearTempTable(formId);//清理规则单据的临时表名
+            //清理的规则单据临时表为空则不作处理
+            if (string.IsNullOrWhiteSpace(tempTable))
+            {
+                return;
+            }
 
             Dictionary<string, string> fieldNameAndSourceType_up = new Dictionary<string, string>(); //字段名称-表单标识 的映射集合
             Dictionary<string, string> fieldNameAndSourceFormIdField = new Dictionary<string, string>(); //字段名称-该字段值作为ID还是编码还是引用类型 的映射集合
@@ -821,7 +829,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
             #region 存在业务类型类型时
             else
             {
-                SQL = string.Format(@" exists(select 1 from {6} where {6}.{8} = {2}.FBILLID and exists(select 1 from {0} where {0}.{1} = {6}.{7} and {0}.{3}='{4}' and {5}))", tableName, fieldName, tempTable, formIdField, sourceFormId, SQLtail, target_tablename,targetfield_pkFieldName,target_pkFieldName);
+                SQL = string.Format(@" exists(select 1 from {6} where {6}.{8} = {2}.FBILLID and exists(select 1 from {0} where {0}.{1} = {6}.{7} and {0}.{3}='{4}' and {5}))", tableName, fieldName, tempTable, formIdField, businessInfo.GetForm().Id, SQLtail, target_tablename,targetfield_pkFieldName,target_pkFieldName);
             }
             #endregion
             return SQL;

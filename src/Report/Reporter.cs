@@ -54,10 +54,13 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Report
         /// </summary>
         public void Report(SqlObject sql)
         {
-            string newSQL = GetReportString(sql.Sql);
-            sql.Param.Add(_startTimesqlPara);
-            if (newSQL == string.Empty) return;
-            DBUtils.Execute(_ctx, newSQL, sql.Param);
+            lock (lockObj)
+            {
+                string newSQL = GetReportString(sql.Sql);
+                sql.Param.Add(_startTimesqlPara);
+                if (newSQL == string.Empty) return;
+                DBUtils.Execute(_ctx, newSQL, sql.Param);
+            }
         }
 
         /// <summary>
@@ -72,8 +75,8 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Report
                 return string.Empty;
             }
 
-            // The lock is static, so all reporters in this process take the next entry ID and
-            // sequence one at a time.
+            // The lock is static, and the callers hold it until their insert has run, so all
+            // reporters in this process take the next entry ID and sequence one at a time.
             lock (lockObj)
             {
                 long max1 = 0;
@@ -110,20 +113,23 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Report
 
         public void Report(string sql, bool recordSuccessInfo = false)
         {
-            string newSql = GetReportString(sql, recordSuccessInfo);
-            if (newSql == string.Empty) return;
-            try
+            lock (lockObj)
             {
-                DBUtils.Execute(_ctx, newSql, _startTimesqlPara);
-            }
-            catch (Exception ex)
-            {
-                StringBuilder sb = new StringBuilder();
-                sb.AppendLine(ex.Message);
-                sb.AppendLine(newSql);
-                // Rethrows with the generated insert appended to the message so the failing
-                // statement can be seen; the original exception type is not kept.
-                throw new Exception(sb.ToString());
+                string newSql = GetReportString(sql, recordSuccessInfo);
+                if (newSql == string.Empty) return;
+                try
+                {
+                    DBUtils.Execute(_ctx, newSql, _startTimesqlPara);
+                }
+                catch (Exception ex)
+                {
+                    StringBuilder sb = new StringBuilder();
+                    sb.AppendLine(ex.Message);
+                    sb.AppendLine(newSql);
+                    // Rethrows with the generated insert appended to the message so the failing
+                    // statement can be seen; the original exception type is not kept.
+                    throw new Exception(sb.ToString());
+                }
             }
         }
 
@@ -140,30 +146,32 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Report
         }
 
         /// <summary>
-        /// Rewrites each SqlObject in place and then runs them as one batch. All maxima are read
-        /// before any insert runs, so two statements in the same batch get overlapping entry IDs
-        /// and sequence numbers.
+        /// Rewrites each SqlObject in place and runs it before the next is rewritten, so each one
+        /// reads the maxima left by the one before.
         /// </summary>
         public void Report(List<SqlObject> sqls, bool recordSuccessInfo = false)
         {
-            foreach (SqlObject s in sqls)
+            lock (lockObj)
             {
-                s.Sql = GetReportString(s.Sql, recordSuccessInfo);
-                s.Param.Add(_startTimesqlPara);
-            }
-            try
-            {
-                DBUtils.ExecuteBatch(_ctx, sqls);
-            }
-            catch (Exception ex)
-            {
-                StringBuilder sb = new StringBuilder();
-                sb.AppendLine(ex.Message);
-                foreach (SqlObject s in sqls)
+                try
                 {
-                    sb.AppendLine(s.Sql);
+                    foreach (SqlObject s in sqls)
+                    {
+                        s.Sql = GetReportString(s.Sql, recordSuccessInfo);
+                        s.Param.Add(_startTimesqlPara);
+                        DBUtils.ExecuteBatch(_ctx, new List<SqlObject> { s });
+                    }
                 }
-                throw new Exception(sb.ToString());
+                catch (Exception ex)
+                {
+                    StringBuilder sb = new StringBuilder();
+                    sb.AppendLine(ex.Message);
+                    foreach (SqlObject s in sqls)
+                    {
+                        sb.AppendLine(s.Sql);
+                    }
+                    throw new Exception(sb.ToString());
+                }
             }
         }
 

@@ -96,27 +96,29 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Solution
             string key = GetKey(ctx, solutionId);
             AbstractSolution ret = null;
 
-            // The lock-free read lets callers reuse a running instance. A new instance is built
-            // only when isNew is set and the cached one has ended.
-            if (_instanceDic.TryGetValue(key, out ret))
+            // The read lets callers reuse a running instance. A new instance is built only when
+            // isNew is set and the cached one has ended.
+            lock (instanceObj)
             {
-                if (!ret._isEnded || !isNew)
+                if (_instanceDic.TryGetValue(key, out ret))
                 {
-                    return ret;
+                    if (!ret._isEnded || !isNew)
+                    {
+                        return ret;
+                    }
                 }
             }
 
             lock (instanceObj)
             {
-                // Checked again under the lock so two callers don't both create one.
-                if (!isNew && _instanceDic.TryGetValue(key, out ret))
+                // Checked again under the lock so two callers don't both create one, and a
+                // still-running instance is never replaced.
+                if (_instanceDic.TryGetValue(key, out ret) && (!ret._isEnded || !isNew))
                 {
                     return ret;
                 }
                 if (isNew)
                 {
-                    // With isNew, a still-running instance can also be replaced here if the first
-                    // check was skipped by a race.
                     _instanceDic.Remove(key);
                 }
 
