@@ -15,7 +15,7 @@ using Xunit;
 namespace ClearAndInitDataPlugIn.Tests
 {
     /// <summary>
-    /// 清理的分支：引用范围外单据的字段、从保存的步骤继续、一张也删不掉的规则
+    /// 清理的分支：引用范围外单据的字段、按源单类型引用的范围外单据、同时重启、从保存的步骤继续、一张也删不掉的规则
     /// </summary>
     public class ClearTests
     {

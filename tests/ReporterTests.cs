@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using Kingdee.BOS;
 using Kingdee.BOS.App.ClearAndInitDataPlugIn.Report;
