@@ -60,39 +60,19 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
 
             // Edges are added only after every node exists, because a link can point at a rule
             // that comes later in solution.Rules.
-            foreach (var childNode in _formNodeDic.Keys)
+            foreach (var ruleId in _formNodeDic.Keys)
             {
-                FormRelation relation = new FormRelation(ctx, childNode);
-                // Despite the loop variable's name, these are the rule's downstream documents;
-                // each one in the solution gets this form as a parent, and this form stops being a
-                // tail.
-                foreach (var parentFormId in relation.ChildForms)
+                FormRelation relation = new FormRelation(ctx, ruleId);
+                // Each downstream document in the solution gets this form as a parent, and this form
+                // stops being a tail.
+                foreach (var childFormId in relation.ChildForms)
                 {
                     // Links to document types that have no rule in this solution are dropped, so
                     // the graph only covers forms being cleared.
-                    if (_formNode.TryGetValue(parentFormId, out DigraphNode parentNode))
+                    if (_formNode.TryGetValue(childFormId, out DigraphNode childNode))
                     {
                         // A form listed as its own neighbour is flagged as a self-loop and gets no
                         // edge, so the recursive walks never meet that edge.
-                        if (parentFormId.Equals(relation.FormId))
-                        {
-                            // 自环
-                            _formNode[parentFormId].IsSelfLoop = true;
-                        }
-                        else
-                        {
-                            _formNode[parentFormId].AddParentNode(_formNode[relation.FormId]);
-                            _formNode[relation.FormId].IsTail = false;
-                        }
-                    }
-                }
-                
-                // Mirror of the loop above: each upstream document gets this form as a child, and
-                // this form stops being a head.
-                foreach(var childFormId in relation.ParentForms)
-                {
-                    if (_formNode.TryGetValue(childFormId, out DigraphNode childNode2))
-                    {
                         if (childFormId.Equals(relation.FormId))
                         {
                             // 自环
@@ -100,7 +80,26 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
                         }
                         else
                         {
-                            _formNode[childFormId].AddChildNode(_formNode[relation.FormId]);
+                            _formNode[childFormId].AddParentNode(_formNode[relation.FormId]);
+                            _formNode[relation.FormId].IsTail = false;
+                        }
+                    }
+                }
+                
+                // Mirror of the loop above: each upstream document gets this form as a child, and
+                // this form stops being a head.
+                foreach(var parentFormId in relation.ParentForms)
+                {
+                    if (_formNode.TryGetValue(parentFormId, out DigraphNode parentNode))
+                    {
+                        if (parentFormId.Equals(relation.FormId))
+                        {
+                            // 自环
+                            _formNode[parentFormId].IsSelfLoop = true;
+                        }
+                        else
+                        {
+                            _formNode[parentFormId].AddChildNode(_formNode[relation.FormId]);
                             _formNode[relation.FormId].IsHead = false;
                         }
                     }
@@ -130,21 +129,21 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
             // A copy is walked, since GetLoopHead adds the roots of loops to headNodes.
             foreach (DigraphNode node in headNodes.ToList())
             {
-                HashSet<DigraphNode> curPath = new HashSet<DigraphNode>();
+                HashSet<DigraphNode> visitedNodes = new HashSet<DigraphNode>();
                 // Each walk gets a fresh visited set, so a node shared by two heads is walked once
                 // from each.
-                GetLoopHead(ref headNodes, ref curPath, node);
-                AddHash(ref firNode, curPath);
+                GetLoopHead(ref headNodes, ref visitedNodes, node);
+                AddHash(ref firNode, visitedNodes);
             }
             // Example: with nodes A, B and C, where A is a head and only B is reached from A,
             // secNode holds C.
             HashSet<DigraphNode> secNode = CutHash(_formNodeDic, firNode);
             foreach (DigraphNode node in secNode)
             {
-                HashSet<DigraphNode> curPath = new HashSet<DigraphNode>();
+                HashSet<DigraphNode> visitedNodes = new HashSet<DigraphNode>();
                 // headNodes is passed by ref but not reassigned here; GetLoopHead only adds to it,
                 // never removes.
-                GetLoopHead(ref headNodes, ref curPath, node);
+                GetLoopHead(ref headNodes, ref visitedNodes, node);
             }
 
             return headNodes;
@@ -169,15 +168,15 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
             HashSet<DigraphNode> firNode = new HashSet<DigraphNode>();
             foreach (DigraphNode node in tailNodes.ToList())
             {
-                HashSet<DigraphNode> curPath = new HashSet<DigraphNode>();
-                GetLoopTail(ref tailNodes, ref curPath, node);
-                AddHash(ref firNode, curPath);
+                HashSet<DigraphNode> visitedNodes = new HashSet<DigraphNode>();
+                GetLoopTail(ref tailNodes, ref visitedNodes, node);
+                AddHash(ref firNode, visitedNodes);
             }
             HashSet<DigraphNode> secNode = CutHash(_formNodeDic, firNode);
             foreach (DigraphNode node in secNode)
             {
-                HashSet<DigraphNode> curPath = new HashSet<DigraphNode>();
-                GetLoopTail(ref tailNodes, ref curPath, node);
+                HashSet<DigraphNode> visitedNodes = new HashSet<DigraphNode>();
+                GetLoopTail(ref tailNodes, ref visitedNodes, node);
             }
 
             return tailNodes;
@@ -213,16 +212,16 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
         /// </summary>
         /// <param name="loopNode"></param>
         /// <param name="curNode"></param>
-        private void GetLoopHead(ref HashSet<DigraphNode> loopNode, ref HashSet<DigraphNode> eldNode, DigraphNode curNode)
+        private void GetLoopHead(ref HashSet<DigraphNode> loopNode, ref HashSet<DigraphNode> visitedNodes, DigraphNode curNode)
         {
             // The visited set stops the recursion on cycles; without it a loop through ChildNodes
             // would recurse without end.
-            if (eldNode.Contains(curNode)) {
+            if (visitedNodes.Contains(curNode)) {
                 // 避免重复的
 
                 return;
             }
-            eldNode.Add(curNode);
+            visitedNodes.Add(curNode);
             // A node with no child edges ever added has a null ChildNodes, not an empty set.
             if (curNode.ChildNodes == null)
             {
@@ -230,7 +229,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
             }
 
             // A child already walked can close a loop; this node is then taken as one of its roots.
-            foreach (DigraphNode item in eldNode)
+            foreach (DigraphNode item in visitedNodes)
             {
                 if (curNode.ChildNodes.Contains(item))
                 {
@@ -241,7 +240,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
             // Recursion depth grows with the longest unvisited chain of children.
             foreach (var item in curNode.ChildNodes)
             {
-                GetLoopHead(ref loopNode, ref eldNode, item);
+                GetLoopHead(ref loopNode, ref visitedNodes, item);
             }
  
         }
@@ -249,20 +248,20 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
         /// <summary>
         /// Upstream mirror of GetLoopHead; ParentNodes stays null until a parent edge is added.
         /// </summary>
-        private void GetLoopTail(ref HashSet<DigraphNode> loopNode, ref HashSet<DigraphNode> eldNode, DigraphNode curNode)
+        private void GetLoopTail(ref HashSet<DigraphNode> loopNode, ref HashSet<DigraphNode> visitedNodes, DigraphNode curNode)
         {
-            if (eldNode.Contains(curNode)) {
+            if (visitedNodes.Contains(curNode)) {
                 // 避免重复的
 
                 return;
             }
-            eldNode.Add(curNode);
+            visitedNodes.Add(curNode);
             if (curNode.ParentNodes == null)
             {
                 return;
             }
 
-            foreach (DigraphNode item in eldNode)
+            foreach (DigraphNode item in visitedNodes)
             {
                 if (curNode.ParentNodes.Contains(item))
                 {
@@ -272,7 +271,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
 
             foreach (var item in curNode.ParentNodes)
             {
-                GetLoopTail(ref loopNode, ref eldNode, item);
+                GetLoopTail(ref loopNode, ref visitedNodes, item);
             }
  
         }
