@@ -79,23 +79,23 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Report
             // reporters in this process take the next entry ID and sequence one at a time.
             lock (lockObj)
             {
-                long max1 = 0;
-                string sql1 = "select max(FEntryID) from T_BAS_DETAILENTITY";
-                using (var rdr1 = DBUtils.ExecuteReader(_ctx, sql1))
+                long maxEntryId = 0;
+                string maxEntryIdSql = "select max(FEntryID) from T_BAS_DETAILENTITY";
+                using (var entryIdReader = DBUtils.ExecuteReader(_ctx, maxEntryIdSql))
                 {
-                    if (rdr1.Read())
+                    if (entryIdReader.Read())
                     {
                         // A table with no rows gives NULL, and numbering then starts at 1.
-                        if (!(rdr1[0] is DBNull)) max1 = (long)rdr1[0];
+                        if (!(entryIdReader[0] is DBNull)) maxEntryId = (long)entryIdReader[0];
                     }
                 }
-                int max2 = 0;
-                string sql2 = "select max(FSEQ) from T_BAS_DETAILENTITY where FReportId = @FReportId ";
-                using (var rdr2 = DBUtils.ExecuteReader(_ctx, sql2, new SqlParam("@FReportId", KDDbType.Int64, _reporterId)))
+                int maxSeq = 0;
+                string maxSeqSql = "select max(FSEQ) from T_BAS_DETAILENTITY where FReportId = @FReportId ";
+                using (var seqReader = DBUtils.ExecuteReader(_ctx, maxSeqSql, new SqlParam("@FReportId", KDDbType.Int64, _reporterId)))
                 {
-                    if (rdr2.Read())
+                    if (seqReader.Read())
                     {
-                        if (!(rdr2[0] is DBNull)) max2 = (int)rdr2[0];
+                        if (!(seqReader[0] is DBNull)) maxSeq = (int)seqReader[0];
                     }
                 }
                 // With recordSuccessInfo set, only rows whose status is '0' are copied.
@@ -105,9 +105,9 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Report
                     recordSuccessFilter = " where T0.FENTITYSTATUS = '0' ";
                 }
                 // Entry IDs and sequence numbers continue from the current maxima by row number in
-                // FBillID order; for example, with max1 = 500, max2 = 7 and three rows, entries
-                // 501 to 503 get sequence numbers 8 to 10.
-                return string.Format("insert into T_BAS_DETAILENTITY (FENTITYORG, FBILLNUMBER, FENTITYSTATUS, FENTITYINFO, FBillID, FEntryID, FSEQ, FReportId, FDATETIME, FSTARTDATETIME) \r\n                                                SELECT FENTITYORG, FBILLNUMBER, FENTITYSTATUS, FENTITYINFO, FBillID, (row_number() over (order by FBillID)) + {2},(row_number() over (order by FBillID)) + {3}, {1}, now(), @FSTARTDATETIME from (\r\n                                                {0}\r\n                                                ) T0 {4}", sql, _reporterId, max1, max2, recordSuccessFilter);
+                // FBillID order; for example, with maxEntryId = 500, maxSeq = 7 and three rows,
+                // entries 501 to 503 get sequence numbers 8 to 10.
+                return string.Format("insert into T_BAS_DETAILENTITY (FENTITYORG, FBILLNUMBER, FENTITYSTATUS, FENTITYINFO, FBillID, FEntryID, FSEQ, FReportId, FDATETIME, FSTARTDATETIME) \r\n                                                SELECT FENTITYORG, FBILLNUMBER, FENTITYSTATUS, FENTITYINFO, FBillID, (row_number() over (order by FBillID)) + {2},(row_number() over (order by FBillID)) + {3}, {1}, now(), @FSTARTDATETIME from (\r\n                                                {0}\r\n                                                ) T0 {4}", sql, _reporterId, maxEntryId, maxSeq, recordSuccessFilter);
             }
         }
 

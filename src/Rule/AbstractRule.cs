@@ -158,13 +158,13 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Rule
         {
             string ruleStr = curDobj["FXML"] as string;
             string billFormID = curDobj["FObjectTypeId_Id"] as string;
-            // The value read from FDATETIME is passed to the filter as the rule table name.
-            string ruleTableName = curDobj["FDATETIME"] as string;
+            // FDATETIME holds the deadline column, written as <root table>.<column>.
+            string deadLineField = curDobj["FDATETIME"] as string;
             string ruleId = curDobj["Id"] .ToString();
             this._ctx = ctx;
             IMetaDataService metaSvc = ServiceHelper.GetService<IMetaDataService>();
             this._billMetaData = metaSvc.Load(this._ctx, billFormID, true) as FormMetadata;
-            this._filter = new RuleFilter(ctx, this._billMetaData, ruleStr,ruleTableName, this._proxy, ruleId, this._ruleType, this._ruleTable);
+            this._filter = new RuleFilter(ctx, this._billMetaData, ruleStr,deadLineField, this._proxy, ruleId, this._ruleType, this._ruleTable);
             this._ruleDobj = curDobj;
             // Registered before the plugins load, so the solution tracks this rule even if plugin
             // loading throws.
