@@ -15,9 +15,9 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Plugin
             // progress.
             Weight = 0;
             RecordProcess(
-                billCheck =>
+                billClear =>
                 {
-                    billCheck.PrepareFilt(_ctx, prepareFiltArgs);
+                    billClear.PrepareFilt(_ctx, prepareFiltArgs);
                     return "";
                 },
                 "准备条件事件");
@@ -28,10 +28,10 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Plugin
         /// </summary>
         protected override void InitSpecial(FormMetadata metadata, System.DateTime deadline)
         {
-            foreach (AbstractClearAndInitBillData billCheck in plugins)
+            foreach (AbstractClearAndInitBillData billClear in plugins)
             {
-                billCheck.BillMetadata = metadata;
-                billCheck.DeadLine = deadline;
+                billClear.BillMetadata = metadata;
+                billClear.DeadLine = deadline;
             }
         }
 
@@ -41,9 +41,9 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Plugin
         public void FireBeginClearAndInitData(ClearAndInitArgs clearAndInitArgs)
         {
             RecordProcess(
-                billCheck =>
+                billClear =>
                 {
-                    billCheck.BeginClearAndInitData(_ctx, clearAndInitArgs);
+                    billClear.BeginClearAndInitData(_ctx, clearAndInitArgs);
                     return "";
                 },
                 "开始清理");
@@ -52,9 +52,9 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Plugin
         public void FireEndClearAndInitData(ClearAndInitArgs clearAndInitArgs)
         {
             RecordProcess(
-                billCheck =>
+                billClear =>
                 {
-                    billCheck.EndClearAndInitData(_ctx, clearAndInitArgs);
+                    billClear.EndClearAndInitData(_ctx, clearAndInitArgs);
                     return "";
                 },
                 "结束清理");

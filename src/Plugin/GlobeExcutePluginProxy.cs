@@ -31,9 +31,9 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Plugin
 
         protected override void InitSpecial(FormMetadata metadata, DateTime deadline)
         {
-            foreach (AbstractClearAndInitGlobalData generalCheck in plugins)
+            foreach (AbstractClearAndInitGlobalData globalData in plugins)
             {
-                generalCheck.DeadLine = deadline;
+                globalData.DeadLine = deadline;
             }
         }
 

@@ -307,19 +307,19 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Rule
         public void RegisterClearContent()
         {
             //从BOS_SOULUTION查FOBJECTTYPEID,再根据该内容查找BOS_FORMMETADATARULE
-            TableRelation clearRule = new TableRelation(_ctx, Convert.ToInt32(_ruleDobj["Id"]));
+            TableRelation tableRelation = new TableRelation(_ctx, Convert.ToInt32(_ruleDobj["Id"]));
             // A rule with no main table registers nothing, and later steps find no tables for this
             // form.
-            if (clearRule.MainTable == null)
+            if (tableRelation.MainTable == null)
             {
                 //PKData为空，则清理失败
                 Logger.Info("ClearAndInitData:", (_ruleDobj["FObjectTypeId"] as DynamicObject)["NAME"] + "规则有误，没有清理内容！");
                 return;
             }
             //登记主单的临时存储表
-            string rootTable = this.RegisterRootTable(clearRule.MainTable.TableName);
+            string rootTable = this.RegisterRootTable(tableRelation.MainTable.TableName);
             //登记各级子单的临时存储表
-            this.GoOnRegisterClear(clearRule.MainTable, rootTable);
+            this.GoOnRegisterClear(tableRelation.MainTable, rootTable);
         }
 
         /// <summary>
@@ -331,15 +331,14 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Rule
             Dictionary<string, string> dics = GetClearBillTable();//所有清理的数据
             //得到单据表名称和它主键的临时存储表名称的字典
             Dictionary<string, string> pkDic = GetClearBillTablePKey();//最底层的申请单数据
-            IDBService dBService = ServiceHelper.GetService<IDBService>();
-            foreach (string se in dics.Keys)
+            foreach (string billTable in dics.Keys)
             {
-                if (pkDic.Keys.Contains(se))
+                if (pkDic.Keys.Contains(billTable))
                 {
                     // The top 100000 sits inside the exists subquery and does not cap the delete
                     // itself. The loop's stop condition depends on how many rows one delete
                     // reports.
-                    string sql = string.Format(" delete from {0} where exists(select top 100000 1 from {1} where {1}.FBillId = {0}.{2})  ", se, dics[se], pkDic[se]);
+                    string sql = string.Format(" delete from {0} where exists(select top 100000 1 from {1} where {1}.FBillId = {0}.{2})  ", billTable, dics[billTable], pkDic[billTable]);
                     // The batch deletes, the statistics rebuild and the FCLEARED flag commit
                     // together, so a table is marked cleared only if its deletes committed.
                     using (KDTransactionScope scope = new KDTransactionScope(TransactionScopeOption.Required))
@@ -354,18 +353,18 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Rule
                         // database types skip this.
                         if (_ctx.DatabaseType == Kingdee.BOS.DatabaseType.MS_SQL_Server)
                         {
-                            DBUtils.Execute(_ctx, string.Format("/*dialect*/ dbcc dbreindex({0})", se));
+                            DBUtils.Execute(_ctx, string.Format("/*dialect*/ dbcc dbreindex({0})", billTable));
                         }
                         else if (_ctx.DatabaseType == Kingdee.BOS.DatabaseType.Oracle
                             || _ctx.DatabaseType == Kingdee.BOS.DatabaseType.MySql || _ctx.DatabaseType == Kingdee.BOS.DatabaseType.KingBase)
                         {
-                            DBUtils.Execute(_ctx, string.Format("/*dialect*/ analyze table {0} compute statistics", se));
+                            DBUtils.Execute(_ctx, string.Format("/*dialect*/ analyze table {0} compute statistics", billTable));
                         }
                         //更新已清理表缓存中表的清理情况
                         string sql2 = " update T_BAS_CLEARENTRYREGISTER set FCLEARED=1 where FBILLTABLE=@FBILLTABLE and FFORMID=@FFORMID ";
                         DBUtils.Execute(_ctx, sql2, new List<SqlParam>
                         {
-                            new SqlParam("@FBILLTABLE", KDDbType.String, se),
+                            new SqlParam("@FBILLTABLE", KDDbType.String, billTable),
                             new SqlParam("@FFORMID", KDDbType.String, _ruleDobj["FObjectTypeId_Id"] as string)
                         });
 
@@ -504,17 +503,17 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Rule
             // before recursing, so deeper levels only see rows tied to the selected bills.
             if (clearTable.ChildTables != null && clearTable.ChildTables.Count > 0)//SAL_SALEORDER[{FSalOrderEntry}]
             {
-                foreach (ClearTable tempTable in clearTable.ChildTables)
+                foreach (ClearTable childTable in clearTable.ChildTables)
                 {
                     //创建临时存储表FBillId作为主键
-                    string tempT = _dbService.CreateTemporaryTableName(_ctx);
+                    string childTempTable = _dbService.CreateTemporaryTableName(_ctx);
 
                     //登记的N个单据的数据表（主表、子表）
-                    this.ClearTableRegister(tempT, tempTable.TableName);
+                    this.ClearTableRegister(childTempTable, childTable.TableName);
 
                     //创建子单数据临时表（子单据表FEntryId与父表的关联）
                     string sql = string.Format("select {0} as FBillId into {1} from {2} where exists( select 1 from {3} where {2}.{4}={3}.FBillId ) ",
-                        tempTable.Primarykey, tempT, tempTable.TableName, parentTempTable, clearTable.Primarykey);
+                        childTable.Primarykey, childTempTable, childTable.TableName, parentTempTable, clearTable.Primarykey);
 
                     try
                     {
@@ -524,10 +523,10 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Rule
                     {
                         // The original database error is discarded; only the table names are
                         // reported.
-                        throw new Exception(string.Format("{0}的表{1}与父表{2}的关联存在错误！", this.BillMetaData.BusinessInfo.GetForm().Name, tempTable.TableName, clearTable.TableName));
+                        throw new Exception(string.Format("{0}的表{1}与父表{2}的关联存在错误！", this.BillMetaData.BusinessInfo.GetForm().Name, childTable.TableName, clearTable.TableName));
                     }
                     //处理下一级
-                    this.GoOnRegisterClear(tempTable, tempT);
+                    this.GoOnRegisterClear(childTable, childTempTable);
                 }
             }
         }
