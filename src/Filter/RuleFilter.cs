@@ -61,8 +61,8 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Filter
                 {
                     if (field is BaseDataField)
                     {
-                        BaseDataField field1 = field as BaseDataField;
-                        if (field1.LookUpObject.FormId == "BD_AccountBook")
+                        BaseDataField baseDataField = field as BaseDataField;
+                        if (baseDataField.LookUpObject.FormId == "BD_AccountBook")
                         {
                             _accountField = field.FieldName;
                         }
@@ -99,9 +99,8 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Filter
             // part; a 2020-03-31 deadline becomes < 2020-04-01.
             string filtHeadStr = _deadLineField + " < @deadLineField ";
 
-            string finalAlias = string.Empty;
-            finalAlias = eventArgs.RootTableAlias;
-            string _tables = _conditionIntepriter.GetTables();
+            string finalAlias = eventArgs.RootTableAlias;
+            string tables = _conditionIntepriter.GetTables();
             if (string.IsNullOrWhiteSpace(finalAlias))
             {
                 finalAlias = _conditionIntepriter.RootTable;
@@ -185,7 +184,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Filter
             }
             if (!string.IsNullOrWhiteSpace(_form.FormIdFieldName))
             {
-                filterNeedConditions.Add(string.Format(" {0} = @FormId ", _form.FormIdFieldName, _form.Id));
+                filterNeedConditions.Add(string.Format(" {0} = @FormId ", _form.FormIdFieldName));
                 sqlParams.Add(new SqlParam("@FormId", KDDbType.AnsiString, _form.Id));
             }
             if (filterNeedConditions.Count > 0)
@@ -194,7 +193,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Filter
             }
             // Conditions go in the inner query; the extension filter goes in the outer where, so
             // it refers to the outer alias.
-            string sql = string.Format(" select {2} from ( select {5} from {0} {1} ) {3} {4} ", _tables, filtStr, string.Join(", ", innerSelect), finalAlias, finalFilter, _conditionIntepriter .GetFields ());
+            string sql = string.Format(" select {2} from ( select {5} from {0} {1} ) {3} {4} ", tables, filtStr, string.Join(", ", innerSelect), finalAlias, finalFilter, _conditionIntepriter .GetFields ());
             SqlObject sqlObject = new SqlObject(sql, sqlParams);
             return sqlObject;
         }

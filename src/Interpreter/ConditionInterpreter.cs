@@ -70,24 +70,24 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Interpreter
         public string GetFilterCondition()
         {
             string condition = string.Empty;
-            DataRule _dataRule = new DataRule();
-            _dataRule.Id = _ruleId;
-            _dataRule.DataRuleTable = _ruleTable;
-            _dataRule.DataRuleFormId = _ruleFormId;
-            var _permissionService = ServiceHelper.GetService<IPermissionService>();
+            DataRule dataRule = new DataRule();
+            dataRule.Id = _ruleId;
+            dataRule.DataRuleTable = _ruleTable;
+            dataRule.DataRuleFormId = _ruleFormId;
+            var permissionService = ServiceHelper.GetService<IPermissionService>();
             //获取过滤条件表达式及条件过滤表达式
-            _dataRule = _permissionService.GetDataRule(_ctx, _dataRule);
+            dataRule = permissionService.GetDataRule(_ctx, dataRule);
             var selectItems = new List<SelectorItemInfo>();
             // Only the entry key is selected because the builder is used for its FROM, WHERE and
             // aliases, not its columns.
             selectItems.Add(new SelectorItemInfo(_billBussinessInfo.RootTable.Entity.EntryPkFieldName));
-            var _queryService = ServiceHelper.GetService<IQueryService>();
-            QueryBuilderParemeter _queryBuilderParemeter = new QueryBuilderParemeter();
-            _queryBuilderParemeter.BusinessInfo = _billBussinessInfo;
-            _queryBuilderParemeter.FormId = _billMetadata.Id;
-            _queryBuilderParemeter.FilterClauseWihtKey = _dataRule.FilterString;
-            _queryBuilderParemeter.SelectItems = selectItems;
-            var queryObject = _queryService.GetQueryObject(_ctx, _queryBuilderParemeter);
+            var queryService = ServiceHelper.GetService<IQueryService>();
+            QueryBuilderParemeter queryBuilderParameter = new QueryBuilderParemeter();
+            queryBuilderParameter.BusinessInfo = _billBussinessInfo;
+            queryBuilderParameter.FormId = _billMetadata.Id;
+            queryBuilderParameter.FilterClauseWihtKey = dataRule.FilterString;
+            queryBuilderParameter.SelectItems = selectItems;
+            var queryObject = queryService.GetQueryObject(_ctx, queryBuilderParameter);
             tables = queryObject.SQLFrom;
             fields = queryObject.SQLSelect;
             // Sets RootAlias as a side effect; it is empty until this method has run.

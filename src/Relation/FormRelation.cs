@@ -103,7 +103,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
         {
             // Stays empty when no row matches; that key then matches no node in Digraph, so links
             // to it are dropped.
-            string FormId = string.Empty;
+            string formId = string.Empty;
             string selectSql = " select FOBJECTTYPEID from T_BAS_CLEARRULE where FITEMID=@FID ";
             List<SqlParam> ps = new List<SqlParam>() {
                 new SqlParam("@FID",KDDbType.Int32,id)
@@ -114,10 +114,10 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
                 // If several rows match, the last one read wins.
                 while (idr.Read())
                 {
-                    FormId = idr["FOBJECTTYPEID"] as string;
+                    formId = idr["FOBJECTTYPEID"] as string;
                 }
             }
-            return FormId;
+            return formId;
         }
 
         /// <summary>
@@ -135,16 +135,16 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
             List<SqlParam> ps = new List<SqlParam>() {
                 new SqlParam("@FNUMBER",KDDbType.String, clearRuleNumber),
             };
-            int FID = 0;
+            int ruleId = 0;
             IDataReader idr = DBUtils.ExecuteReader(ctx, selectSql, ps);
             using (idr)
             {
                 while (idr.Read())
                 {
-                    FID = Convert.ToInt32(idr["FID"]);
+                    ruleId = Convert.ToInt32(idr["FID"]);
                 }
             }
-            return FID;
+            return ruleId;
         }
 
         /// <summary>
