@@ -105,7 +105,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
         private void GetFormTempTable()
         {
             _formTempTable = new Dictionary<string, string>();
-            string sql = string.Format(" select FFormId,FTABLENAME from T_BAS_CLEARTABLEREGISTER ");
+            string sql = " select FFormId,FTABLENAME from T_BAS_CLEARTABLEREGISTER ";
             using (IDataReader reader = DBUtils.ExecuteReader(_ctx,sql))
             {
                 while (reader.Read())
@@ -143,9 +143,9 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
             string link_Tablename;//关系表名
             string head_pkname;//表头ID
             string link_ENtryPkName;//关系实体中的ID
-            foreach(DigraphNode face in _digraph.FormNodeDic.Values)
+            foreach(DigraphNode node in _digraph.FormNodeDic.Values)
             {
-                rule = face.Rule;
+                rule = node.Rule;
                 formId = rule.RuleDobj["FObjectTypeId_Id"] as string;
                 tempTable = GetClearTempTable(formId);
                 //没有临时表就跳过
@@ -753,13 +753,13 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
                     throw new Exception(targetBusinessInfo.GetForm().Name+"中不存在字段"+ dicSourceFormIdKey+"，请检查"+digraphNode.Rule.BillMetaData.BusinessInfo.GetForm().Name+"的规则！");
                 }
                 string field_tableName = businessField.TableName;
-                string downFormId = fieldNameAndSourceType_up[fromFormId];//下游标识
+                string formIdField = fieldNameAndSourceType_up[fromFormId];//下游标识
                 string target_tempTable;//临时表
                 if (!_formTempTable.TryGetValue(fromFormId, out target_tempTable))
                 {
                     // 1=1 means any existing referring row blocks clearing, because the form is
                     // out of scope.
-                    SQL = string.Format(" (1=1) ",new object[0]);
+                    SQL = " (1=1) ";
                 }
                 else
                 {
@@ -784,9 +784,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Relation
                                     ,target_tempTable,target_clearTable.ParentTable.TableName, tableRelation.MainTable.Primarykey,field_tableName,target_clearTable.ParentTable.Primarykey);
                     }
                 }
-                // Here the downFormId and fromFormId arguments land in the formIdField and
-                // sourceFormId parameters of the overload below.
-                string SQl_DownTemp = string.Format(" update {0} set FUPPERWARD=0 where {1} ", tempTable, GetConSQL(businessField.FieldName, downFormId, fromFormId, tempTable, SQL, field_tableName, hasSourceBillNoFieldName, rule.BillMetaData.BusinessInfo));
+                string SQl_DownTemp = string.Format(" update {0} set FUPPERWARD=0 where {1} ", tempTable, GetConSQL(businessField.FieldName, formIdField, fromFormId, tempTable, SQL, field_tableName, hasSourceBillNoFieldName, rule.BillMetaData.BusinessInfo));
                 listSQL.Add(SQl_DownTemp);
             }
             //遍历父结点

@@ -49,7 +49,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Rule
             string formName;
             if(_ruleDobj["Name"]==null)
             {
-                formName = (string)BillMetaData.BusinessInfo.GetForm().Name;
+                formName = BillMetaData.BusinessInfo.GetForm().Name;
             }
             else
             {

@@ -385,7 +385,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Rule
         {
             Dictionary<string, string> dics = new Dictionary<string, string>();
             //从临时存储表获取符合过滤条件的记录存储到需清理的临时表的信息
-            string sql = string.Format("select FTABLENAME,FPRIMARYKEY from T_BAS_CLEARRULECONTENT ");
+            string sql = "select FTABLENAME,FPRIMARYKEY from T_BAS_CLEARRULECONTENT ";
             var ds = DBUtils.ExecuteDataSet(_ctx, sql).Tables[0];
             foreach (DataRow row in ds.Rows)
             {

@@ -175,7 +175,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Solution
                 string domain = string.Empty;
                 if (d != null)
                 {
-                    domain = (string)(d["Name"] as LocaleValue);
+                    domain = d["Name"] as LocaleValue;
                 }
                 pluginStr.Add(str);
                 if (pluginDic.ContainsKey(str))

@@ -22,9 +22,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Solution
         protected override AbstractSolution Clone()
         {
             // Fresh instance; GetInstance sets the context, dates and id after cloning.
-            CheckSolution ret = new CheckSolution();
-            //暂时无需赋值
-            return ret;
+            return new CheckSolution();
         }
 
         GeneralCheckPluginProxy proxy = new GeneralCheckPluginProxy();

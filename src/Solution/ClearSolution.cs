@@ -46,8 +46,7 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Solution
         /// </summary>
         protected override AbstractSolution Clone()
         {
-            ClearSolution clone = new ClearSolution();
-            return clone;
+            return new ClearSolution();
         }
 
         protected override void InitOrgs(List<int> filtOrgs, List<int> filtAccounts)
