@@ -361,8 +361,8 @@ namespace Kingdee.BOS.App.ClearAndInitDataPlugIn.Rule
                             DBUtils.Execute(_ctx, string.Format("/*dialect*/ analyze table {0} compute statistics", billTable));
                         }
                         //更新已清理表缓存中表的清理情况
-                        string sql2 = " update T_BAS_CLEARENTRYREGISTER set FCLEARED=1 where FBILLTABLE=@FBILLTABLE and FFORMID=@FFORMID ";
-                        DBUtils.Execute(_ctx, sql2, new List<SqlParam>
+                        string clearedSql = " update T_BAS_CLEARENTRYREGISTER set FCLEARED=1 where FBILLTABLE=@FBILLTABLE and FFORMID=@FFORMID ";
+                        DBUtils.Execute(_ctx, clearedSql, new List<SqlParam>
                         {
                             new SqlParam("@FBILLTABLE", KDDbType.String, billTable),
                             new SqlParam("@FFORMID", KDDbType.String, _ruleDobj["FObjectTypeId_Id"] as string)
